@@ -33,15 +33,7 @@ namespace DorlaDex
                 _server = _servers.First(r => r.HostName.ToLower() == rdServer);
                 _domain = _server.Domain;
                 if (handleCredentials())
-                {
-                    Code.Credentials rdCredentials = new Code.Credentials(_server.HostName);
-                    if (!String.IsNullOrEmpty(rdCredentials.UserName.Trim()))
-                    {
-                        txtUser.Text = rdCredentials.UserName;
-                        txtPassword.Text = rdCredentials.Password;
-                        cmdLogin_Click(null, null);
-                    }
-                }
+                    logInWithStoredCredentials();
                 else
                 {
                     txtUser.Text = String.Empty;
@@ -311,7 +303,6 @@ namespace DorlaDex
                         case "NOPHONE":
                             lblResetResult.Text = "We do not have a mobilephone registered on this user." + Environment.NewLine + "Please contact Quanelor Support.";
                             txtResetUser.Focus();
-                            toggleResetControls(PwdWizardStep.UserName);
                             WS.setStatusAndResult(txtResetUser.Text, _tmpPin, "NOPHONE", "FAILURE");
                             break;
 
@@ -444,7 +435,6 @@ namespace DorlaDex
                         case "NOPHONE":
                             lblUnlockResult.Text = "We do not have a mobilephone registered on this user." + Environment.NewLine + "Please contact Quanelor Support.";
                             txtUnlockUser.Focus();
-                            toggleUnlockControls(UnlockWizardStep.UserName);
                             WS.setStatusAndResult(txtUnlockUser.Text, _tmpPin, "NOPHONE", "FAILURE");
                             break;
 
@@ -595,7 +585,7 @@ namespace DorlaDex
         private void btnServiceStatus_Click(object sender, EventArgs e)
         {
             picSpinner.Visible = true;
-            if (webBrowser.Url.OriginalString.ToLower().Equals(STATUS_URL.ToLower()))
+            if (webBrowser.Url != null && webBrowser.Url.OriginalString.ToLower().Equals(STATUS_URL.ToLower()))
                 webBrowser.Navigate(BACKGROUND_URL);
             else
                 webBrowser.Navigate(STATUS_URL);
