@@ -29,8 +29,9 @@ namespace DorlaDex.Tests
         }
 
         [Fact]
-        public void AddsRefusesAndRemovesServersAndKeepsThem()
+        public void AddsRefusesAndRemovesServersAndKeepsThemAndEverySetting()
         {
+            string[] boxes = { "chkKeepSignedIn", "chkMultiMon", "chkPrepareForLfB", "chkSleepTimeOut" };
             FMain form = Drive.Start();
             form.Press("btnSettings");
             foreach (string host in new[] { "localhost:8732", "", "unknown.example" })
@@ -47,30 +48,20 @@ namespace DorlaDex.Tests
             form.Press("btnSettings");
             form.Write("txtAddServer", "localhost:8732");
             form.Press("cmdAddServer");
+            foreach (string box in boxes) form.Get<CheckBox>(box).Checked = true;
+            form.Get<NumericUpDown>("numHours").Value = 3;
+            form.Write("txtExternalRDP", "http://localhost:8732/external");
             form.Exit();
             form = Drive.Start(false);
             Assert.Equal("localhost:8732", form.Get<ListBox>("lbServers").Items.Cast<string>().Single());
             Assert.Equal("NORTHWIND", form.Get<string>("_domain"));
             Assert.Equal("http://localhost:8732/profile", form.Get<string>("BACKGROUND_URL"));
-            form.Press("btnServiceStatus");
-            Assert.True(form.Get<PictureBox>("picSpinner").Visible);
-            form.Exit();
-        }
-
-        [Fact]
-        public void KeepsEverySettingAcrossStarts()
-        {
-            string[] boxes = { "chkKeepSignedIn", "chkMultiMon", "chkPrepareForLfB", "chkSleepTimeOut" };
-            FMain form = Drive.Start();
-            foreach (string box in boxes) form.Get<CheckBox>(box).Checked = true;
-            form.Get<NumericUpDown>("numHours").Value = 3;
-            form.Write("txtExternalRDP", "http://localhost:8732/external");
-            form.Exit();
-            form = Drive.Start();
             Assert.All(boxes, box => Assert.True(form.Get<CheckBox>(box).Checked));
             Assert.Equal(3, form.Get<NumericUpDown>("numHours").Value);
             Assert.Equal("http://localhost:8732/external", form.Read("txtExternalRDP"));
             form.Write("txtExternalRDP", "");
+            form.Press("btnServiceStatus");
+            Assert.True(form.Get<PictureBox>("picSpinner").Visible);
             form.Exit();
         }
 
