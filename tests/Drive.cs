@@ -69,9 +69,11 @@ namespace DorlaDex.Tests
 
         public static void Press(this FMain form, string button) { form.Get<Button>(button).PerformClick(); }
 
-        public static void Tick(this FMain form, string timer)
+        public static void Tick(this FMain form, string name)
         {
-            typeof(System.Windows.Forms.Timer).GetMethod("OnTick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form.Get<System.Windows.Forms.Timer>(timer), new object[] { EventArgs.Empty });
+            System.Windows.Forms.Timer timer = form.Get<System.Windows.Forms.Timer>(name);
+            Assert.True(timer.Enabled);
+            typeof(System.Windows.Forms.Timer).GetMethod("OnTick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(timer, new object[] { EventArgs.Empty });
         }
 
         public static void Exit(this FMain form)

@@ -175,6 +175,7 @@ namespace DorlaDex.Tests
         public void ShowsThisPcPingsTheServerAndLogsToTheWebService()
         {
             FMain form = Drive.Start();
+            form.Get<Code.PingWorker>("_pingGateWay").RequestStop(); // only the server (localhost) is pinged from here
             form.Press("btnOSInfo");
             Assert.Equal(Dns.GetHostName(), form.Read("lblHostName"));
             Assert.StartsWith(Screen.PrimaryScreen.Bounds.Width + " x " + Screen.PrimaryScreen.Bounds.Height, form.Read("lblScreenRes"));
