@@ -47,7 +47,7 @@ namespace DorlaDex
                 {
                     imgURL = WS.getDomainProfileImage(_server.HostName);
                 }
-                catch (EndpointNotFoundException exWSFailed)
+                catch (Exception exWSFailed) when (exWSFailed is CommunicationException || exWSFailed is TimeoutException)
                 {
                     BACKGROUND_URL = "about:blank";
                 }
@@ -70,7 +70,7 @@ namespace DorlaDex
                 {
                     imgURL = WS.getDomainProfileImage(_server.HostName);
                 }
-                catch (EndpointNotFoundException exWSFailed)
+                catch (Exception exWSFailed) when (exWSFailed is CommunicationException || exWSFailed is TimeoutException)
                 {
                     BACKGROUND_URL = "about:blank";
                 }
@@ -530,6 +530,12 @@ namespace DorlaDex
                     }
                 }
             }
+            if (!tmrResetPwd.Enabled)
+            {
+                this.Cursor = Cursors.Default;
+                Application.DoEvents();
+                cmdResetComfirm.Enabled = true;
+            }
         }
 
         private void tmrResetPwd_Tick(object sender, EventArgs e)
@@ -540,6 +546,7 @@ namespace DorlaDex
             {
                 PwdService.PwdServiceSoapClient WS = new PwdService.PwdServiceSoapClient();
                 string wsResult = WS.getPassword(txtResetUser.Text, txtResetPin.Text);
+                WS.Close();
                 switch (wsResult)
                 {
                     case "TIMEOUT":
@@ -702,7 +709,8 @@ namespace DorlaDex
             {
                 tmrLogOSInfo.Enabled = false;
                 refreshOSInfo();
-                bgwOSInfoLog.RunWorkerAsync();
+                if (!bgwOSInfoLog.IsBusy)
+                    bgwOSInfoLog.RunWorkerAsync();
                 tmrLogOSInfo.Enabled = true;
             }
 

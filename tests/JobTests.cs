@@ -155,6 +155,8 @@ namespace DorlaDex.Tests
                 form.Press("cmdResetPwd");
                 Assert.StartsWith(answer, form.Read("lblResetResult"));
             }
+            form.Press("cmdResetComfirm");
+            Assert.True(form.Get<Button>("cmdResetComfirm").Enabled);
             form.Write("txtResetPin", "wrong");
             form.Press("cmdResetComfirm");
             Assert.StartsWith("The pin you entered does NOT match", form.Read("lblResetResult"));
@@ -180,6 +182,7 @@ namespace DorlaDex.Tests
             Assert.Equal(Dns.GetHostName(), form.Read("lblHostName"));
             Assert.StartsWith(Screen.PrimaryScreen.Bounds.Width + " x " + Screen.PrimaryScreen.Bounds.Height, form.Read("lblScreenRes"));
             Assert.Equal("127.0.0.1", form.Read("lblExternalIp"));
+            form.Tick("tmrLogOSInfo");
             form.Tick("tmrLogOSInfo");
             Drive.Until(() => StandIn.Printed("logOSInfo: " + form.Read("lblOSName")) != null);
             Drive.Until(() => new[] { "picWebService", "picRDWeb" }.All(p => form.Get<PictureBox>(p).Image is Bitmap b && b.GetPixel(8, 8).G > 150));
