@@ -326,7 +326,7 @@ namespace DorlaDex
 
         void toggleResetControls(PwdWizardStep step)
         {
-            //samme posisjon pÃ¥ controlla
+            //samme posisjon på controlla
             txtResetPin.Top = txtResetUser.Top;
             txtResetPin.Left = txtResetUser.Left;
 
@@ -460,7 +460,7 @@ namespace DorlaDex
 
         void toggleUnlockControls(UnlockWizardStep step)
         {
-            //samme posisjon pÃ¥ controlla
+            //samme posisjon på controlla
             txtUnlockPin.Top = txtUnlockUser.Top;
             txtUnlockPin.Left = txtUnlockUser.Left;
             cmdConfirmUnlock.Top = cmdUnlock.Top;
