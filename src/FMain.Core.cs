@@ -311,7 +311,7 @@ namespace DorlaDex
         {
             bool[] alive = (bool[])e.Result;
             setWSStatus(alive[0]);
-            setRDWebtatus(alive[1]);
+            setRDWebStatus(alive[1]);
         }
 
         private void cmdChangePwd2_Click(object sender, EventArgs e)

@@ -16,7 +16,7 @@ namespace DorlaDex
         private Panel pnlLogon, pnlChangePassword, pnlSettings, pnlOSInfo;
         private ComboBox cboServer;
         private TextBox txtUser, txtPassword, txtResetUser, txtResetPin, txtNewPwd2, txtConfirmPwd2, txtUnlockUser, txtUnlockPin, txtAddServer, txtExternalRDP;
-        private Button cmdLogin, cmdLogOut, cmdResetPwd, cmdResetComfirm, cmdChangePwd2, cmdCancelReset, cmdUnlock, cmdConfirmUnlock, cmdAddServer, cmdRemove;
+        private Button cmdLogin, cmdLogOut, cmdResetPwd, cmdResetConfirm, cmdChangePwd2, cmdCancelReset, cmdUnlock, cmdConfirmUnlock, cmdAddServer, cmdRemove;
         private ListView lvwWorkspace;
         private Label lblLoggedIntoHeader, lblResetResult, lblUnlockResult, label12;
         private Label lblOSName, lblRDCVersion, lblScreenRes, lblOfficeVersion, lblLyncVdiPlugin, lblNetworkType, lblLocalIp, lblGateway, lblHostName, lblExternalIp, lblUpTime, lblClientUpTime, lblPingGateway, lblPingRemote;
@@ -88,7 +88,7 @@ namespace DorlaDex
             txtNewPwd2 = place(pnlChangePassword, new TextBox { PasswordChar = '*' }, 8, 32, 200, 24);
             txtConfirmPwd2 = place(pnlChangePassword, new TextBox { PasswordChar = '*' }, 8, 62, 200, 24);
             cmdResetPwd = place(pnlChangePassword, new Button(), 216, 30, 106, 28, "Reset");
-            cmdResetComfirm = place(pnlChangePassword, new Button(), 216, 30, 106, 28, "Confirm");
+            cmdResetConfirm = place(pnlChangePassword, new Button(), 216, 30, 106, 28, "Confirm");
             cmdChangePwd2 = place(pnlChangePassword, new Button(), 216, 30, 106, 28, "Change");
             cmdCancelReset = place(pnlChangePassword, new Button(), 216, 62, 106, 28, CMD_CANCEL_CAPTION);
             lblResetResult = place(pnlChangePassword, new Label(), 8, 96, 314, 120);

@@ -291,7 +291,7 @@ namespace DorlaDex
                                                 "Enter it in the textbox above, and click 'Confirm'" + Environment.NewLine + Environment.NewLine +
                                                 "Remember that by confirming the pincode, your old password will be irrecoverably lost, and you Must create a new one!";
                             lblResetResult.Text = resultMsg;
-                            cmdResetComfirm.Focus();
+                            cmdResetConfirm.Focus();
                             break;
 
                         case "UNKNOWN":
@@ -330,8 +330,8 @@ namespace DorlaDex
             txtResetPin.Top = txtResetUser.Top;
             txtResetPin.Left = txtResetUser.Left;
 
-            cmdResetComfirm.Top = cmdResetPwd.Top;
-            cmdResetComfirm.Left = cmdResetPwd.Left;
+            cmdResetConfirm.Top = cmdResetPwd.Top;
+            cmdResetConfirm.Left = cmdResetPwd.Left;
 
             txtNewPwd2.Top = txtResetUser.Top;
             txtNewPwd2.Left = txtResetUser.Left;
@@ -347,7 +347,7 @@ namespace DorlaDex
             cmdResetPwd.Visible = false;
 
             txtResetPin.Visible = false;
-            cmdResetComfirm.Visible = false;
+            cmdResetConfirm.Visible = false;
 
             txtNewPwd2.Visible = false;
             txtConfirmPwd2.Visible = false;
@@ -358,7 +358,7 @@ namespace DorlaDex
 
             //Slå av enable
             cmdResetPwd.Enabled = false;
-            cmdResetComfirm.Enabled = false;
+            cmdResetConfirm.Enabled = false;
             cmdCancelReset.Enabled = false;
             cmdChangePwd2.Enabled = false;
             cmdCancelReset.Enabled = false;
@@ -379,9 +379,9 @@ namespace DorlaDex
                 case PwdWizardStep.PinCode:
                     txtResetPin.Text = String.Empty;
                     txtResetPin.Visible = true;
-                    cmdResetComfirm.Enabled = true;
+                    cmdResetConfirm.Enabled = true;
                     cmdCancelReset.Enabled = true;
-                    cmdResetComfirm.Visible = true;
+                    cmdResetConfirm.Visible = true;
                     cmdCancelReset.Visible = true;
                     break;
 
@@ -497,11 +497,11 @@ namespace DorlaDex
             }
         }
 
-        private void cmdResetComfirm_Click(object sender, EventArgs e)
+        private void cmdResetConfirm_Click(object sender, EventArgs e)
         {
             this.Cursor = Cursors.WaitCursor;
             Application.DoEvents();
-            cmdResetComfirm.Enabled = false;
+            cmdResetConfirm.Enabled = false;
             PwdService.PwdServiceSoapClient WS = new PwdService.PwdServiceSoapClient();
             if (!String.IsNullOrEmpty(txtResetPin.Text.Trim()))
             {
@@ -514,7 +514,7 @@ namespace DorlaDex
                         txtResetPin.Text = String.Empty;
                         this.Cursor = Cursors.Default;
                         Application.DoEvents();
-                        cmdResetComfirm.Enabled = true;
+                        cmdResetConfirm.Enabled = true;
                     }
                     else if (wsResult.Equals("CONFIRMED"))
                     {
@@ -526,7 +526,7 @@ namespace DorlaDex
                         lblResetResult.Text = "Something went wrong!" + Environment.NewLine + "Please contact Quanelor Support.";
                         this.Cursor = Cursors.Default;
                         Application.DoEvents();
-                        cmdResetComfirm.Enabled = true;
+                        cmdResetConfirm.Enabled = true;
                     }
                 }
             }
@@ -534,7 +534,7 @@ namespace DorlaDex
             {
                 this.Cursor = Cursors.Default;
                 Application.DoEvents();
-                cmdResetComfirm.Enabled = true;
+                cmdResetConfirm.Enabled = true;
             }
         }
 
@@ -555,7 +555,7 @@ namespace DorlaDex
                         _resetPolls = 0;
                         this.Cursor = Cursors.Default;
                         Application.DoEvents();
-                        cmdResetComfirm.Enabled = true;
+                        cmdResetConfirm.Enabled = true;
 
                         return;
 
@@ -571,7 +571,7 @@ namespace DorlaDex
                         _resetPolls = 0;
                         this.Cursor = Cursors.Default;
                         Application.DoEvents();
-                        cmdResetComfirm.Enabled = true;
+                        cmdResetConfirm.Enabled = true;
                         _startOverCounter = 0;
                         tmrStartOver.Enabled = true;
                         break;
@@ -584,7 +584,7 @@ namespace DorlaDex
                 _resetPolls = 0;
                 this.Cursor = Cursors.Default;
                 Application.DoEvents();
-                cmdResetComfirm.Enabled = true;
+                cmdResetConfirm.Enabled = true;
             }
         }
         #endregion
@@ -753,7 +753,7 @@ namespace DorlaDex
             picWebService.Image = imlStatus.Images[statusIcon];
         }
 
-        private void setRDWebtatus(bool isOnline)
+        private void setRDWebStatus(bool isOnline)
         {
             int statusIcon = 1;
             if (isOnline) statusIcon = 0;

@@ -116,7 +116,7 @@ namespace DorlaDex.Tests
             form.Write("txtResetUser", "dora");
             form.Press("cmdResetPwd");
             form.Write("txtResetPin", Drive.Pin("dora"));
-            form.Press("cmdResetComfirm");
+            form.Press("cmdResetConfirm");
             form.Tick("tmrResetPwd");
             form.Write("txtNewPwd2", "Dora-2027");
             form.Press("cmdChangePwd2");
@@ -155,10 +155,10 @@ namespace DorlaDex.Tests
                 form.Press("cmdResetPwd");
                 Assert.StartsWith(answer, form.Read("lblResetResult"));
             }
-            form.Press("cmdResetComfirm");
-            Assert.True(form.Get<Button>("cmdResetComfirm").Enabled);
+            form.Press("cmdResetConfirm");
+            Assert.True(form.Get<Button>("cmdResetConfirm").Enabled);
             form.Write("txtResetPin", "wrong");
-            form.Press("cmdResetComfirm");
+            form.Press("cmdResetConfirm");
             Assert.StartsWith("The pin you entered does NOT match", form.Read("lblResetResult"));
             form.Press("cmdCancelReset");
             Assert.True(form.Get<TextBox>("txtResetUser").Visible);
