@@ -18,7 +18,7 @@ namespace DorlaDex
         private TextBox txtUser, txtPassword, txtResetUser, txtResetPin, txtNewPwd2, txtConfirmPwd2, txtUnlockUser, txtUnlockPin, txtAddServer, txtExternalRDP;
         private Button cmdLogin, cmdLogOut, cmdResetPwd, cmdResetConfirm, cmdChangePwd2, cmdCancelReset, cmdUnlock, cmdConfirmUnlock, cmdAddServer, cmdRemove;
         private ListView lvwWorkspace;
-        private Label lblLoggedIntoHeader, lblResetResult, lblUnlockResult, label12;
+        private Label lblLoggedIntoHeader, lblResetResult, lblUnlockResult, lblHours;
         private Label lblOSName, lblRDCVersion, lblScreenRes, lblOfficeVersion, lblLyncVdiPlugin, lblNetworkType, lblLocalIp, lblGateway, lblHostName, lblExternalIp, lblUpTime, lblClientUpTime, lblPingGateway, lblPingRemote;
         private ListBox lbServers;
         private CheckBox chkKeepSignedIn, chkMultiMon, chkPrepareForLfB, chkSleepTimeOut, chkRememberMe;
@@ -107,7 +107,7 @@ namespace DorlaDex
             picCloseDesktop = info(pnlSettings, 140);
             chkKeepSignedIn = place(pnlSettings, new CheckBox(), 30, 140, 160, 24, "Log me out after");
             numHours = place(pnlSettings, new NumericUpDown { Minimum = 1, Maximum = 72, Value = 8 }, 194, 140, 50, 24);
-            label12 = place(pnlSettings, new Label(), 250, 144, 72, 20, "hours");
+            lblHours = place(pnlSettings, new Label(), 250, 144, 72, 20, "hours");
             picMultiMon = info(pnlSettings, 170);
             chkMultiMon = place(pnlSettings, new CheckBox(), 30, 170, 292, 24, "Use all my screens");
             picSkype = info(pnlSettings, 200);

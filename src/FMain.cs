@@ -662,7 +662,7 @@ namespace DorlaDex
             }
         }
 
-        private void label12_Click(object sender, EventArgs e)
+        private void lblHours_Click(object sender, EventArgs e)
         {
 
         }
