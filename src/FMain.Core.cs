@@ -49,7 +49,7 @@ namespace DorlaDex
         private string _domain, _tmpPin, _tempPwd;
         private readonly Dictionary<string, string> _currentWorkspaces = new Dictionary<string, string>();
         private int _resetPolls, _startOverCounter, _logoutCounter, _logoutTarget;
-        private DateTime _clientStarted, _LogOSInfoTime;
+        private DateTime _clientStarted, _logOSInfoTime;
         private PingWorker _pingGateWay, _pingRemote;
         private Thread _gatewayPingThread, _remotePingThread;
 

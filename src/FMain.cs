@@ -135,8 +135,8 @@ namespace DorlaDex
 
         private void mnuAbout_Click(object sender, EventArgs e)
         {
-            FAbout __frm = new FAbout();
-            __frm.ShowDialog();
+            FAbout frmAbout = new FAbout();
+            frmAbout.ShowDialog();
         }
 
         private void mnuOpen_Click(object sender, EventArgs e)
@@ -165,11 +165,11 @@ namespace DorlaDex
             lvwWorkspace.Clear();
             if (_currentWorkspaces.Count > 0)
             {
-                string _workSpaceList = "Do you want to disconnect the following connections: \n";
+                string workspaceList = "Do you want to disconnect the following connections: \n";
                 foreach (string lvwKey in _currentWorkspaces.Keys)
-                    _workSpaceList += _currentWorkspaces[lvwKey] + "\n";
+                    workspaceList += _currentWorkspaces[lvwKey] + "\n";
 
-                if (MessageBox.Show(_workSpaceList, "Disconnect?", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+                if (MessageBox.Show(workspaceList, "Disconnect?", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                 {
                     Type axType = Type.GetTypeFromProgID("MsRdpWebAccess.MsRdpClientShell");
                     if (axType != null)
@@ -698,14 +698,14 @@ namespace DorlaDex
                 TimeSpan RDCUpTime = DateTime.Now.Subtract(_clientStarted);
 
                 WS.logOSInfo(lblOSName.Text, lblRDCVersion.Text, ScreenRes, lblOfficeVersion.Text, lblLyncVdiPlugin.Text, lblNetworkType.Text, lblLocalIp.Text, lblGateway.Text, lblHostName.Text, lblExternalIp.Text, RDCVersion, hostUpTime.Ticks, RDCUpTime.Ticks, getCurrentPrinter());
-                _LogOSInfoTime = DateTime.Now;
+                _logOSInfoTime = DateTime.Now;
             }
             catch (Exception) { }
         }
 
         private void tmrLogOSInfo_Tick(object sender, EventArgs e)
         {
-            if (DateTime.Compare(DateTime.Now, _LogOSInfoTime.AddMinutes(60)) >= 0)
+            if (DateTime.Compare(DateTime.Now, _logOSInfoTime.AddMinutes(60)) >= 0)
             {
                 tmrLogOSInfo.Enabled = false;
                 refreshOSInfo();
