@@ -637,7 +637,7 @@ namespace DorlaDex
                 {
                     numHours.Enabled = false;
                     _logoutCounter = 0;
-                    _logoutTarget = ((int)numHours.Value * (int)60);
+                    _logoutTarget = (int)numHours.Value * 60;
                     tmrLogout.Enabled = true;
                 }
             }
@@ -773,8 +773,8 @@ namespace DorlaDex
                         isAlive = true;
                 }
             }
-            catch (Exception exWS)
-            { isAlive = false; ; }
+            catch (Exception)
+            { isAlive = false; }
             return isAlive;
         }
 
@@ -787,9 +787,9 @@ namespace DorlaDex
                 string ConnReply = WS.HelloSvc();
                 if (ConnReply.ToUpper().Trim().Equals("HELLO CLIENT!")) isAlive = true;
             }
-            catch (Exception exWS)
+            catch (Exception)
             {
-                isAlive = false; ;
+                isAlive = false;
             }
             return isAlive;
         }
@@ -799,7 +799,6 @@ namespace DorlaDex
             try
             {
                 RDClientService.RDClientServiceSoapClient WS = new RDClientService.RDClientServiceSoapClient(); //Init WS Client
-                string RDCVersion = Application.ProductVersion; //Get current Client version
                 UpdateCheckInfo info = ApplicationDeployment.CurrentDeployment.CheckForDetailedUpdate(); //Do a deep scan, indentify mandatory updates, etc.
 
                 if (ApplicationDeployment.CurrentDeployment.CheckForUpdate()) //Runs first check to see if there is an update
