@@ -287,10 +287,9 @@ namespace DorlaDex
                         case "SENT":
                             toggleResetControls(PwdWizardStep.PinCode);
 
-                            string resultMsg = "We have now sent a confirmation code to your mobile phone." + Environment.NewLine +
-                                                "Enter it in the textbox above, and click 'Confirm'" + Environment.NewLine + Environment.NewLine +
-                                                "Remember that by confirming the pincode, your old password will be irrecoverably lost, and you Must create a new one!";
-                            lblResetResult.Text = resultMsg;
+                            lblResetResult.Text = "We have now sent a confirmation code to your mobile phone." + Environment.NewLine +
+                                                   "Enter it in the textbox above, and click 'Confirm'" + Environment.NewLine + Environment.NewLine +
+                                                   "Remember that by confirming the pincode, your old password will be irrecoverably lost, and you Must create a new one!";
                             cmdResetConfirm.Focus();
                             break;
 
@@ -420,9 +419,8 @@ namespace DorlaDex
                         case "UNLOCK-SENT":
                             toggleUnlockControls(UnlockWizardStep.PinCode);
 
-                            string resultMsg = "We have now sent a confirmation code to your mobile phone." + Environment.NewLine +
-                                                "Enter it in the textbox above, and click 'Confirm Pin'.";
-                            lblUnlockResult.Text = resultMsg;
+                            lblUnlockResult.Text = "We have now sent a confirmation code to your mobile phone." + Environment.NewLine +
+                                                    "Enter it in the textbox above, and click 'Confirm Pin'.";
                             cmdConfirmUnlock.Focus();
                             break;
 
