@@ -510,9 +510,6 @@ namespace DorlaDex
                     {
                         lblResetResult.Text = "The pin you entered does NOT match the one we sent you in the SMS." + Environment.NewLine + "Please try again.";
                         txtResetPin.Text = String.Empty;
-                        this.Cursor = Cursors.Default;
-                        Application.DoEvents();
-                        cmdResetConfirm.Enabled = true;
                     }
                     else if (wsResult.Equals("CONFIRMED"))
                     {
@@ -522,9 +519,6 @@ namespace DorlaDex
                     else
                     {
                         lblResetResult.Text = "Something went wrong!" + Environment.NewLine + "Please contact Quanelor Support.";
-                        this.Cursor = Cursors.Default;
-                        Application.DoEvents();
-                        cmdResetConfirm.Enabled = true;
                     }
                 }
             }
